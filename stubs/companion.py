@@ -61,5 +61,5 @@ actions = {"verify": verify, "upgrade": upgrade, "complete-upgrade": complete_up
 try:
     print(json.dumps({"ok": True, "result": actions[sys.argv[1]]()}))
 except Exception as error:
-    print(json.dumps({"ok": False, "message": str(error) or repr(error)}))
+    print(json.dumps({"ok": False, "message": str(error)}))
     sys.exit(1)

@@ -7,7 +7,7 @@ class Python
     private static int Main(string[] args)
     {
         // Each argument is quoted again so paths with spaces stay whole.
-        ProcessStartInfo start = new ProcessStartInfo("python3", args.Length == 0 ? "" : "\"" + string.Join("\" \"", args) + "\"");
+        ProcessStartInfo start = new ProcessStartInfo("python3", "\"" + string.Join("\" \"", args) + "\"");
         start.UseShellExecute = false;
         using (Process process = Process.Start(start))
         {
