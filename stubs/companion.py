@@ -36,7 +36,7 @@ def upgrade():
 
 def complete_upgrade():
     previous = read(backup)
-    if previous and previous != read(data):
+    if previous:
         shutil.rmtree(os.path.join(releases, previous), ignore_errors=True)
     shutil.rmtree(backup, ignore_errors=True)
     return {}
